@@ -839,6 +839,7 @@ namespace LorleTix
         if (!string.IsNullOrEmpty(refreshButton))
         {
           this.Controls.Add(new LiteralControl("&nbsp;<input class='UserButton AECHButton' type='button' onclick='refreshAEGCpage()' value='" + refreshButton + "' />"));
+          this.Controls.Add(new LiteralControl("<script type='text/javascript'>function refreshAEGCpage() {window.location.href = window.location.href;}</script>"));
         }
         if (useTable)
         {
@@ -849,6 +850,251 @@ namespace LorleTix
           this.Controls.Add(new LiteralControl("</p>"));
         }
       }
+    }
+
+    protected override void OnPreRender(EventArgs e)
+    {
+      base.OnPreRender(e);
+      if (isDisabled) {return;}
+
+      if (trace) {dmp += "<li><b>PreRender</b>";}
+      chartType = _ChartType;
+      chartLegend = _ChartLegend;
+      chartTitle = _ChartTitle;
+      labelField = _LabelField;
+
+      if (_InstallDate == DateTime.MinValue)
+      {
+        _InstallDate = DateTime.Today;
+      }
+      if (!string.IsNullOrEmpty(_LicenseKey))
+      {
+        lic = "The License Key entered is not valid.";
+      }
+      else if (DateTime.Today >= _InstallDate.Date.AddDays(30))
+      {
+        lic = "The evaluation period of the Chart Web Part has expired. Please enter a valid License Key.";
+      }
+      if (trace) {dmp += "<li>InstallDate=" + _InstallDate.ToShortDateString() + "|Licensed=" + Licensed;}
+      if (lic != "") {return;}
+
+      try
+      {
+        LoadData();
+      }
+      catch (Exception ex)
+      {
+        lit = "Chart Web Part Error: " + ex.Message;
+        if (trace) {dmp += "<li>" + ex.StackTrace;}
+      }
+    }
+
+    private void LoadData()
+    {
+      if (string.IsNullOrEmpty(_ListName))
+      {
+        lit = "Please enter a List Name in the web part properties.";
+        return;
+      }
+
+      SPWeb web = SPContext.Current.Web;
+      if (!string.IsNullOrEmpty(_SiteName))
+      {
+        web = SPContext.Current.Site.OpenWeb(_SiteName);
+      }
+      SPList list = web.Lists[_ListName];
+      SPQuery query = new SPQuery();
+      if (!string.IsNullOrEmpty(_ViewName))
+      {
+        query = new SPQuery(list.Views[_ViewName]);
+      }
+      if (!string.IsNullOrEmpty(customCaml))
+      {
+        query.Query = customCaml;
+      }
+      if (trace) {dmp += "<li>Query=" + HttpUtility.HtmlEncode(query.Query);}
+      SPListItemCollection items = list.GetItems(query);
+
+      dataSeries = _DataField.Split(';');
+      seriesAlias = _DataField.Split(';');
+      for (int s = 0; s < dataSeries.Length; s++)
+      {
+        if (dataSeries[s].Contains("|"))
+        {
+          int pipe = dataSeries[s].IndexOf("|");
+          seriesAlias[s] = dataSeries[s].Substring(pipe + 1);
+          dataSeries[s] = dataSeries[s].Substring(0, pipe);
+        }
+      }
+      dataColumnIsCurrency = (list.Fields[dataSeries[0]].Type == SPFieldType.Currency);
+
+      ArrayList[] filterValues = GetFilterValues(items);
+      List<int> counts = new List<int>();
+      List<double[]> sums = new List<double[]>();
+      foreach (SPListItem item in items)
+      {
+        if (!PassesFilters(item, filterValues)) {continue;}
+        string label = ItemText(item[labelField]);
+        int g = GroupNames.IndexOf(label);
+        if ((g < 0) || (_AggregationType == AggregationTypes.none))
+        {
+          GroupNames.Add(label);
+          counts.Add(0);
+          sums.Add(new double[dataSeries.Length]);
+          g = GroupNames.Count - 1;
+        }
+        counts[g] += 1;
+        for (int s = 0; s < dataSeries.Length; s++)
+        {
+          sums[g][s] += ItemNumber(item[dataSeries[s]]);
+        }
+        totalCount += 1;
+      }
+
+      string[] series = new string[dataSeries.Length];
+      for (int g = 0; g < GroupNames.Count; g++)
+      {
+        string gdata = "";
+        for (int s = 0; s < dataSeries.Length; s++)
+        {
+          double v = sums[g][s];
+          if (_AggregationType == AggregationTypes.Count) {v = counts[g];}
+          if (_AggregationType == AggregationTypes.Average) {v = v / counts[g];}
+          if (decimalPlaces >= 0) {v = Math.Round(v, decimalPlaces);}
+          if (v < mini) {mini = v;}
+          if (s > 0) {gdata += ",";}
+          if (g > 0) {series[s] += ",";}
+          gdata += v.ToString(CultureInfo.InvariantCulture);
+          series[s] += v.ToString(CultureInfo.InvariantCulture);
+        }
+        GroupData.Add(gdata);
+        if (g > 0) {labels += "|";}
+        labels += GroupNames[g];
+      }
+      data = string.Join("|", series);
+      if (_AggregationType == AggregationTypes.GroupSum) {groupBy = 1;}
+      hasData = (totalCount > 0);
+      if (trace) {dmp += "<li>Items=" + items.Count + "|Charted=" + totalCount;}
+    }
+
+    private ArrayList[] GetFilterValues(SPListItemCollection items)
+    {
+      foreach (IFilterValues provider in filterProviders)
+      {
+        if ((provider == null) || (provider.ParameterValues == null)) {continue;}
+        foreach (string pv in provider.ParameterValues)
+        {
+          filterConnectionColumn[nbrFilterConnections] = provider.ParameterName;
+          filterConnectionValues[nbrFilterConnections] = pv;
+          nbrFilterConnections += 1;
+        }
+      }
+
+      int nf = 0;
+      if (sFilter != null) {nf = sFilter.Length;}
+      ArrayList[] values = new ArrayList[nf];
+      for (int j = 0; j < nf; j++)
+      {
+        values[j] = new ArrayList();
+        string column = sFilter[j].TrimStart('@', '#', '$');
+        if (combo[j] != null)
+        {
+          ArrayList cv = (ArrayList)comboValues[j];
+          foreach (SPListItem item in items)
+          {
+            string v = ItemText(item[column]);
+            if ((v != "") && !cv.Contains(v)) {cv.Add(v);}
+          }
+          if (sSorted[j] != "0") {cv.Sort();}
+          if (sSorted[j] == "2") {cv.Reverse();}
+          if (sNoBlnk[j] != "1") {cv.Insert(0, "");}
+          if (!this.Page.IsPostBack)
+          {
+            combo[j].DataSource = cv;
+            combo[j].DataBind();
+          }
+          values[j].Add(combo[j].SelectedValue);
+        }
+        else if (dtc[j] != null)
+        {
+          if (!dtc[j].IsDateEmpty) {values[j].Add(dtc[j].SelectedDate.ToString("s"));}
+        }
+        else if (tbox[j] != null)
+        {
+          values[j].Add(tbox[j].Text);
+        }
+        else
+        {
+          for (int k = 0; k < nbrFilterConnections; k++)
+          {
+            if (filterConnectionColumn[k] == column) {values[j].Add(filterConnectionValues[k]);}
+          }
+          if ((values[j].Count == 0) && !string.IsNullOrEmpty(myConnField)) {values[j].Add(myConnField);}
+        }
+        if (trace) {dmp += "<li>Filter " + column + sCompar[j] + "=" + string.Join(";", (string[])values[j].ToArray(typeof(string)));}
+      }
+      return values;
+    }
+
+    private bool PassesFilters(SPListItem item, ArrayList[] values)
+    {
+      for (int j = 0; j < values.Length; j++)
+      {
+        bool pass = (values[j].Count == 0);
+        foreach (string f in values[j])
+        {
+          if (string.IsNullOrEmpty(f) || Matches(item[sFilter[j].TrimStart('@', '#', '$')], f, sCompar[j], tbox[j] != null))
+          {
+            pass = true;
+          }
+        }
+        if (!pass) {return false;}
+      }
+      return true;
+    }
+
+    private bool Matches(object value, string filter, string compar, bool isTextBox)
+    {
+      string text = ItemText(value);
+      if (isTextBox && (compar == ""))
+      {
+        return text.IndexOf(filter, StringComparison.CurrentCultureIgnoreCase) >= 0;
+      }
+      int c;
+      double n1, n2;
+      DateTime d1, d2;
+      if (Double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out n1) && Double.TryParse(filter, NumberStyles.Float, CultureInfo.InvariantCulture, out n2))
+      {
+        c = n1.CompareTo(n2);
+      }
+      else if (DateTime.TryParse(text, out d1) && DateTime.TryParse(filter, out d2))
+      {
+        c = d1.Date.CompareTo(d2.Date);
+      }
+      else
+      {
+        c = String.Compare(text, filter, StringComparison.CurrentCultureIgnoreCase);
+      }
+      if (compar == ">") {return c > 0;}
+      if (compar == "<") {return c < 0;}
+      if (compar == ">=") {return c >= 0;}
+      if (compar == "<=") {return c <= 0;}
+      return c == 0;
+    }
+
+    private string ItemText(object value)
+    {
+      if (value is DateTime) {return ((DateTime)value).ToShortDateString();}
+      string text = Convert.ToString(value, CultureInfo.InvariantCulture);
+      if (text.Contains(";#")) {text = text.Substring(text.IndexOf(";#") + 2);}
+      return text;
+    }
+
+    private double ItemNumber(object value)
+    {
+      double number;
+      Double.TryParse(ItemText(value), NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+      return number;
     }
 
     string lit = "";
