@@ -43,11 +43,43 @@ namespace LorleTix.Tests
     }
 
     [Fact]
-    public void TableShowsTwoSeriesPerLabel()
+    public void TableShowsEachSeriesPerLabel()
     {
       string html = Site.Chart("ListName=\"Sales\" DataField=\"Units;Amount\" LabelField=\"Region\" AggregationType=\"Sum\" ChartType=\"Table\"");
       Assert.Contains("<th class=AECHheader style='background:black;color:white'>Region</th><th class=AECHheader style='background:black;color:white'>Units</th>", html);
-      Assert.Contains("<td class=AECHgroup>South</td><td align=right class=AECHseries1>16</td><td align=right class=AECHseries2>280</td>", html);
+      Assert.Contains("<td class=AECHgroup>South</td><td align=right class=AECHseries1>16</td><td align=right class=AECHseries2>280</td></tr>", html);
+      html = Site.Chart("ListName=\"Sales\" DataField=\"Amount\" LabelField=\"Region\" AggregationType=\"Sum\" ChartType=\"Table\"");
+      Assert.Contains("<td class=AECHgroup>South</td><td align=right class=AECHseries1>280</td></tr>", html);
+    }
+
+    [Fact]
+    public void ListTextStaysTextInTheScript()
+    {
+      string archive = "SiteName=\"Archive\" ListName=\"Sales\" LabelField=\"Product\" ";
+      Assert.Contains("['Miller\\u0027s',100,null,100,null],", Site.Chart(archive + "AggregationType=\"Sum\" DataField=\"Amount;Amount\""));
+      Assert.Contains("['Miller\\u0027s',100,null,100,null],", Site.Chart(archive + "AggregationType=\"GroupSum\" DataField=\"Amount;Amount\""));
+      Assert.Contains("data.setValue(0, 2, 'Miller\\u0027s: 100');", Site.Chart(archive + "AggregationType=\"Sum\" DataField=\"Amount\" ChartType=\"Sparkline\""));
+      Assert.Contains("'Miller%27s':'red'", Site.Chart(archive + "AggregationType=\"Sum\" DataField=\"Amount\" ChartType=\"Pie\" ChartColor=\"Miller=red\""));
+    }
+
+    [Fact]
+    public void UrlTextStaysTextInThePage()
+    {
+      string html = Site.Get("Default.aspx", "title=Bob's+%5C+Sales&verticalaxis=Amount+(1'000)&color='navy'&ifr='1'&bgc='white'");
+      Assert.Contains("title: 'Bob\\u0027s \\\\ Sales',", html);
+      Assert.Contains("vAxis: {title:'Amount (1\\u0027000)'", html);
+      Assert.Contains("titleTextStyle: {color:'\\u0027navy\\u0027',", html);
+      Assert.Contains("getElementById('AEIF_\\u00271\\u0027')", html);
+      Assert.Contains("backgroundColor: '\\u0027white\\u0027',", html);
+      Assert.Contains("UserAgent=x&amp;y|", Site.Get("Default.aspx", "aetrace=1&useragent=x%26y"));
+    }
+
+    [Fact]
+    public void CommaCultureKeepsTheScriptNumbers()
+    {
+      string german = "System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(\"de-DE\");";
+      Assert.Contains("['North',0.0755", Site.Chart("ListName=\"Sales\" DataField=\"Units;Amount\" LabelField=\"Region\" AggregationType=\"GroupSum\" Options=\"grouppercent=1\"", "", german));
+      Assert.Equal("North=45.75|South=130.00|East=0.00", Points(Site.Chart("ListName=\"Sales\" DataField=\"Amount\" LabelField=\"Region\" AggregationType=\"Sum\" ChartType=\"Sparkline\"", "", german)));
     }
 
     [Fact]

@@ -71,7 +71,7 @@ namespace Microsoft.SharePoint
     }
   }
 
-  public class SPWeb
+  public class SPWeb : IDisposable
   {
     internal SPWeb(XElement site, XElement web)
     {
@@ -87,6 +87,12 @@ namespace Microsoft.SharePoint
     public SPUser CurrentUser { get; private set; }
     public CultureInfo Locale { get; private set; }
     public SPNamedCollection<SPList> Lists { get; private set; }
+
+    // Closes a web opened by SPSite.OpenWeb; its lists are gone after that.
+    public void Dispose()
+    {
+      Lists = null;
+    }
   }
 
   public class SPUser

@@ -175,7 +175,7 @@ namespace LorleTix
       if ((objField != null) && !(objField is System.DBNull))
       {
         myConnField = (string)objField;
-        if (trace) {dmp += "|Value=" + myConnField + "<br>";}
+        if (trace) {dmp += "|Value=" + HttpUtility.HtmlEncode(myConnField) + "<br>";}
       }
     }
 
@@ -519,7 +519,7 @@ namespace LorleTix
       bool isChrome = (ua.Contains("chrome/"));
       if (trace)
       {
-        dmp += "<li>UserAgent=" + ua + "|Chrome=" + isChrome;
+        dmp += "<li>UserAgent=" + HttpUtility.HtmlEncode(ua) + "|Chrome=" + isChrome;
       }
 
       searchFilter = _SearchFilter;
@@ -902,79 +902,86 @@ namespace LorleTix
       {
         web = SPContext.Current.Site.OpenWeb(_SiteName);
       }
-      SPList list = web.Lists[_ListName];
-      SPQuery query = new SPQuery();
-      if (!string.IsNullOrEmpty(_ViewName))
+      try
       {
-        query = new SPQuery(list.Views[_ViewName]);
-      }
-      if (!string.IsNullOrEmpty(customCaml))
-      {
-        query.Query = customCaml;
-      }
-      if (trace) {dmp += "<li>Query=" + HttpUtility.HtmlEncode(query.Query);}
-      SPListItemCollection items = list.GetItems(query);
-
-      dataSeries = _DataField.Split(';');
-      seriesAlias = _DataField.Split(';');
-      for (int s = 0; s < dataSeries.Length; s++)
-      {
-        if (dataSeries[s].Contains("|"))
+        SPList list = web.Lists[_ListName];
+        SPQuery query = new SPQuery();
+        if (!string.IsNullOrEmpty(_ViewName))
         {
-          int pipe = dataSeries[s].IndexOf("|");
-          seriesAlias[s] = dataSeries[s].Substring(pipe + 1);
-          dataSeries[s] = dataSeries[s].Substring(0, pipe);
+          query = new SPQuery(list.Views[_ViewName]);
         }
-      }
-      dataColumnIsCurrency = (list.Fields[dataSeries[0]].Type == SPFieldType.Currency);
-
-      ArrayList[] filterValues = GetFilterValues(items);
-      List<int> counts = new List<int>();
-      List<double[]> sums = new List<double[]>();
-      foreach (SPListItem item in items)
-      {
-        if (!PassesFilters(item, filterValues)) {continue;}
-        string label = ItemText(item[labelField]);
-        int g = GroupNames.IndexOf(label);
-        if ((g < 0) || (_AggregationType == AggregationTypes.none))
+        if (!string.IsNullOrEmpty(customCaml))
         {
-          GroupNames.Add(label);
-          counts.Add(0);
-          sums.Add(new double[dataSeries.Length]);
-          g = GroupNames.Count - 1;
+          query.Query = customCaml;
         }
-        counts[g] += 1;
+        if (trace) {dmp += "<li>Query=" + HttpUtility.HtmlEncode(query.Query);}
+        SPListItemCollection items = list.GetItems(query);
+
+        dataSeries = _DataField.Split(';');
+        seriesAlias = _DataField.Split(';');
         for (int s = 0; s < dataSeries.Length; s++)
         {
-          sums[g][s] += ItemNumber(item[dataSeries[s]]);
+          if (dataSeries[s].Contains("|"))
+          {
+            int pipe = dataSeries[s].IndexOf("|");
+            seriesAlias[s] = dataSeries[s].Substring(pipe + 1);
+            dataSeries[s] = dataSeries[s].Substring(0, pipe);
+          }
         }
-        totalCount += 1;
-      }
+        dataColumnIsCurrency = (list.Fields[dataSeries[0]].Type == SPFieldType.Currency);
 
-      string[] series = new string[dataSeries.Length];
-      for (int g = 0; g < GroupNames.Count; g++)
-      {
-        string gdata = "";
-        for (int s = 0; s < dataSeries.Length; s++)
+        ArrayList[] filterValues = GetFilterValues(items);
+        List<int> counts = new List<int>();
+        List<double[]> sums = new List<double[]>();
+        foreach (SPListItem item in items)
         {
-          double v = sums[g][s];
-          if (_AggregationType == AggregationTypes.Count) {v = counts[g];}
-          if (_AggregationType == AggregationTypes.Average) {v = v / counts[g];}
-          if (decimalPlaces >= 0) {v = Math.Round(v, decimalPlaces);}
-          if (v < mini) {mini = v;}
-          if (s > 0) {gdata += ",";}
-          if (g > 0) {series[s] += ",";}
-          gdata += v.ToString(CultureInfo.InvariantCulture);
-          series[s] += v.ToString(CultureInfo.InvariantCulture);
+          if (!PassesFilters(item, filterValues)) {continue;}
+          string label = ItemText(item[labelField]);
+          int g = GroupNames.IndexOf(label);
+          if ((g < 0) || (_AggregationType == AggregationTypes.none))
+          {
+            GroupNames.Add(label);
+            counts.Add(0);
+            sums.Add(new double[dataSeries.Length]);
+            g = GroupNames.Count - 1;
+          }
+          counts[g] += 1;
+          for (int s = 0; s < dataSeries.Length; s++)
+          {
+            sums[g][s] += ItemNumber(item[dataSeries[s]]);
+          }
+          totalCount += 1;
         }
-        GroupData.Add(gdata);
-        if (g > 0) {labels += "|";}
-        labels += GroupNames[g];
+
+        string[] series = new string[dataSeries.Length];
+        for (int g = 0; g < GroupNames.Count; g++)
+        {
+          string gdata = "";
+          for (int s = 0; s < dataSeries.Length; s++)
+          {
+            double v = sums[g][s];
+            if (_AggregationType == AggregationTypes.Count) {v = counts[g];}
+            if (_AggregationType == AggregationTypes.Average) {v = v / counts[g];}
+            if (decimalPlaces >= 0) {v = Math.Round(v, decimalPlaces);}
+            if (v < mini) {mini = v;}
+            if (s > 0) {gdata += ",";}
+            if (g > 0) {series[s] += ",";}
+            gdata += v.ToString(CultureInfo.InvariantCulture);
+            series[s] += v.ToString(CultureInfo.InvariantCulture);
+          }
+          GroupData.Add(gdata);
+          if (g > 0) {labels += "|";}
+          labels += GroupNames[g];
+        }
+        data = string.Join("|", series);
+        if (_AggregationType == AggregationTypes.GroupSum) {groupBy = 1;}
+        hasData = (totalCount > 0);
+        if (trace) {dmp += "<li>Items=" + items.Count + "|Charted=" + totalCount;}
       }
-      data = string.Join("|", series);
-      if (_AggregationType == AggregationTypes.GroupSum) {groupBy = 1;}
-      hasData = (totalCount > 0);
-      if (trace) {dmp += "<li>Items=" + items.Count + "|Charted=" + totalCount;}
+      finally
+      {
+        if (web != SPContext.Current.Web) {web.Dispose();}
+      }
     }
 
     private ArrayList[] GetFilterValues(SPListItemCollection items)
@@ -1031,7 +1038,7 @@ namespace LorleTix
           }
           if ((values[j].Count == 0) && !string.IsNullOrEmpty(myConnField)) {values[j].Add(myConnField);}
         }
-        if (trace) {dmp += "<li>Filter " + column + sCompar[j] + "=" + string.Join(";", (string[])values[j].ToArray(typeof(string)));}
+        if (trace) {dmp += "<li>Filter " + column + sCompar[j] + "=" + HttpUtility.HtmlEncode(string.Join(";", (string[])values[j].ToArray(typeof(string))));}
       }
       return values;
     }
@@ -1183,7 +1190,7 @@ namespace LorleTix
       string fontColor = _FontColor;
       if (HttpContext.Current.Request.QueryString["color"] != null)
       {
-        fontColor = HttpContext.Current.Request.QueryString["color"];
+        fontColor = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["color"]);
       }
 
       if (HttpContext.Current.Request.QueryString["title"] != null)
@@ -1222,7 +1229,12 @@ namespace LorleTix
           if (trace) {dmp += "<br>- GroupData=" + GroupNames[i] + "|" + GroupData[i];}
           string gdata = GroupData[i].ToString();
           string[] d = gdata.Split(',');
-          lit = lit + "<tr class=AECHrow><td class=AECHgroup>" + GroupNames[i] + "</td><td align=right class=AECHseries1>" + d[0] + "</td><td align=right class=AECHseries2>" + d[1] + "</td></tr>";
+          lit = lit + "<tr class=AECHrow><td class=AECHgroup>" + HttpUtility.HtmlEncode(GroupNames[i].ToString()) + "</td>";
+          for (int j = 0; j < d.Length; j++)
+          {
+            lit = lit + "<td align=right class=AECHseries" + (j + 1) + ">" + d[j] + "</td>";
+          }
+          lit += "</tr>";
         }
         lit += "</table>";
       }
@@ -1266,7 +1278,7 @@ namespace LorleTix
         {
           if (HttpContext.Current.Request.QueryString["bgc"] != null)
           {
-            bgc = HttpContext.Current.Request.QueryString["bgc"];
+            bgc = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["bgc"]);
           }
         }
         int maxLabelLength = 1;
@@ -1368,7 +1380,7 @@ namespace LorleTix
               {
                 string sz = lh[i];
                 if (suppressZeroes && (sz == "0")) {sz = "null";}
-                lit = lit + "   ['" + l[i] + "'," + sz + ",";
+                lit = lit + "   ['" + HttpUtility.JavaScriptStringEncode(l[i]) + "'," + sz + ",";
                 if (chartType != AEChart.ChartTypes.Bubble)
                 {
                   if (annotate && (sz == "0"))
@@ -1542,7 +1554,7 @@ namespace LorleTix
                 if (trace) {dmp += "<br>GroupData[" + i + "]=" + GroupData[i];}
                 string gdata = GroupData[i].ToString();
                 string[] d0 = gdata.Split(',');
-                lit = lit + "   ['" + GroupNames[i] + "',";
+                lit = lit + "   ['" + HttpUtility.JavaScriptStringEncode(GroupNames[i].ToString()) + "',";
                 for (int j = 0; j < d0.Length; j++)
                 {
                   if (j > 0) {lit += ",";}
@@ -1550,11 +1562,11 @@ namespace LorleTix
                   {
                     if (j == 0)
                     {
-                      double u1 = Double.Parse(d0[0]);
-                      double u2 = Double.Parse(d0[1]);
+                      double u1 = Double.Parse(d0[0], CultureInfo.InvariantCulture);
+                      double u2 = Double.Parse(d0[1], CultureInfo.InvariantCulture);
                       double u = u1 / (u1 + u2);
                       dmp += "<br>GP=" + u;
-                      d0[0] = "" + u;
+                      d0[0] = u.ToString(CultureInfo.InvariantCulture);
                     }
                     else if (j == 1)
                     {
@@ -1565,7 +1577,7 @@ namespace LorleTix
                   if (annotate)
                   {
                     string dv = d0[j];
-                    float ftx = Single.Parse(dv);
+                    float ftx = Single.Parse(dv, CultureInfo.InvariantCulture);
                     if (dv == "0")
                     {
                       dv = "";
@@ -1645,15 +1657,15 @@ namespace LorleTix
               }
               else
               {
-                lit = lit + "  data.setValue(" + i + ", 0, '" + l[i].Replace("'", "%27") + "');\n";
+                lit = lit + "  data.setValue(" + i + ", 0, '" + HttpUtility.JavaScriptStringEncode(l[i].Replace("'", "%27")) + "');\n";
               }
 
               if (chartType == ChartTypes.Sparkline)
               {
                 dbl = dbl - (mini / smoothFactor);
-                string sdbl = String.Format("{0:F2}", dbl);
+                string sdbl = String.Format(CultureInfo.InvariantCulture, "{0:F2}", dbl);
                 lit = lit + "  data.setValue(" + i + ", 1, " + sdbl + ");\n";
-                lit = lit + "  data.setValue(" + i + ", 2, '" + l[i] + ": " + d[i] + "');\n";
+                lit = lit + "  data.setValue(" + i + ", 2, '" + HttpUtility.JavaScriptStringEncode(l[i]) + ": " + d[i] + "');\n";
               }
               else
               {
@@ -1749,7 +1761,7 @@ namespace LorleTix
                 if (l[i].StartsWith(cTokens[ct]))
                 {
                   if (i > 0) {lit += ",";}
-                  lit = lit + "  '" + l[i] + "':'" + cStrings[ct] + "'";
+                  lit = lit + "  '" + HttpUtility.JavaScriptStringEncode(l[i].Replace("'", "%27")) + "':'" + cStrings[ct] + "'";
                   break;
                 }
               }
@@ -1768,7 +1780,7 @@ namespace LorleTix
         lit = lit + "  var options = {\n";
         if (!string.IsNullOrEmpty(chartTitle))
         {
-          lit = lit + "     title: '" + chartTitle.Replace("'","\\'") + "',\n";
+          lit = lit + "     title: '" + HttpUtility.JavaScriptStringEncode(chartTitle) + "',\n";
         }
         lit = lit + "     fontName: '" + fontName + "',\n";
         lit = lit + "     fontSize: " + fontSize + ",\n";
@@ -1787,7 +1799,7 @@ namespace LorleTix
         string vAx = _VAxisLabel;
         if (HttpContext.Current.Request.QueryString["verticalaxis"] != null)
         {
-          vAx = HttpContext.Current.Request.QueryString["verticalaxis"];
+          vAx = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["verticalaxis"]);
         }
         if (chartType == ChartTypes.Sparkline)
         {
@@ -2107,7 +2119,7 @@ namespace LorleTix
       writer.Write(lit);
       if (isSPFx)
       {
-        string ifrn = HttpContext.Current.Request.QueryString["ifr"];
+        string ifrn = HttpUtility.JavaScriptStringEncode(HttpContext.Current.Request.QueryString["ifr"]);
         string resize = "<script type=\"text/javascript\">\n";
         resize += "window.onload=function() {window.parent.document.getElementById('AEIF_" + ifrn + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
         resize += "</script>\n";
