@@ -294,7 +294,7 @@ namespace LorleTix
         if (aetrace != 0) {trace = true;}
       }
 
-      string wp = "";
+      string wpClass = "";
       bool noCompare = false;
       bool submitNoSubmit = false;
       isTile = (HttpContext.Current.Request.QueryString["wp"] != null);
@@ -338,7 +338,7 @@ namespace LorleTix
                   labelFormat = value;
                   break;
               case "wpclass":
-                  wp = value;
+                  wpClass = value;
                   break;
               case "caml":
                   customCaml = value;
@@ -502,9 +502,9 @@ namespace LorleTix
           dmp += "<li>Option " + token + "=" + value;
       }
     
-      if (!string.IsNullOrEmpty(wp))
+      if (!string.IsNullOrEmpty(wpClass))
       {
-        CssClass = wp;
+        CssClass = wpClass;
       }
       else
       {
@@ -1150,10 +1150,10 @@ namespace LorleTix
         return;
       }
 
-      string av = "";
+      string alignStyle = "";
       if (_CenterChart)
       {
-          av = "width:100%;text-align:center";
+          alignStyle = "width:100%;text-align:center";
       }
 
       int w = _ChartWidth;
@@ -1175,14 +1175,14 @@ namespace LorleTix
         }
       }
 
-      string ow = "";
+      string widthStyle = "";
       if (isSPFx)
       {
-        ow = "width:100%;";
+        widthStyle = "width:100%;";
       }
       if (frameWidth > 0)
       {
-        ow = "width:" + frameWidth + "px;overflow-x:auto;overflow-y:hidden;";
+        widthStyle = "width:" + frameWidth + "px;overflow-x:auto;overflow-y:hidden;";
       }
 
       double total = 0;
@@ -1200,7 +1200,7 @@ namespace LorleTix
 
       if (hasData || !noData.EndsWith(".gif"))
       {
-        lit = "<div class=AECHcontainer style='min-height:" + h + "px;" + ow + av + "'>" + lit;
+        lit = "<div class=AECHcontainer style='min-height:" + h + "px;" + widthStyle + alignStyle + "'>" + lit;
       }
 
       if (!string.IsNullOrEmpty(header))
@@ -1243,8 +1243,8 @@ namespace LorleTix
         string []d = data.Split(',');
         string []l = labels.Split('|');
 
-        string []a = extras.Split('|');
-        string []b = extra2.Split('|');
+        string []extraValues = extras.Split('|');
+        string []extra2Values = extra2.Split('|');
 
         string colorString = _ChartColor;
         if (isTile)
@@ -1305,36 +1305,36 @@ namespace LorleTix
         lit = lit + "google.charts.load('" + chartVersion + "', {packages:['corechart'], language:'" + locale + "'});\n";
         lit = lit + "google.charts.setOnLoadCallback(drawChart);\n";
         lit = lit + "function drawChart() {\n";
-        int msnppos = -1;
+        int noPointsSeries = -1;
         if (dataSeries.Length > 1)
         {
-          string sdfc = "";
+          string seriesColumns = "";
           int k = 0;
           foreach (string sal in seriesAlias)
           {
-            if (!string.IsNullOrEmpty(sdfc)) {sdfc += ",";}
-            if (sal.EndsWith("/nopoints")) {msnppos = k;}
+            if (!string.IsNullOrEmpty(seriesColumns)) {seriesColumns += ",";}
+            if (sal.EndsWith("/nopoints")) {noPointsSeries = k;}
             if ((chartType == ChartTypes.Scatter) || (chartType == ChartTypes.Bubble))
             {
-              sdfc += "'" + sal.Replace(";#", ";").Replace("/nopoints", "") + "'";
+              seriesColumns += "'" + sal.Replace(";#", ";").Replace("/nopoints", "") + "'";
             }
             else
             {
-              sdfc += "'" + sal.Replace(";#", ";").Replace("/nopoints", "") + "',{role:'annotation'}";
+              seriesColumns += "'" + sal.Replace(";#", ";").Replace("/nopoints", "") + "',{role:'annotation'}";
             }
             if ((k == 0) && !string.IsNullOrEmpty(highlightValue))
             {
-              sdfc += ",{role:'style'}";
+              seriesColumns += ",{role:'style'}";
             }
             k += 1;
           }
           if (chartType == ChartTypes.Scatter)
           {
-            lit = lit + "  var data = google.visualization.arrayToDataTable([[" + sdfc + "],\n";
+            lit = lit + "  var data = google.visualization.arrayToDataTable([[" + seriesColumns + "],\n";
           }
           else
           {
-            lit = lit + "  var data = google.visualization.arrayToDataTable([['Series'," + sdfc + "],\n";
+            lit = lit + "  var data = google.visualization.arrayToDataTable([['Series'," + seriesColumns + "],\n";
           }
           try
           {
@@ -1398,11 +1398,11 @@ namespace LorleTix
                 }
                 if (!string.IsNullOrEmpty(highlightValue) && !string.IsNullOrEmpty(extras))
                 {
-                  if (a[i] == highlightValue)
+                  if (extraValues[i] == highlightValue)
                   {
                     lit = lit + "'" + highlightColor + "',";
                   }
-                  else if (!string.IsNullOrEmpty(extra2) && b[i] == highlightValue)
+                  else if (!string.IsNullOrEmpty(extra2) && extra2Values[i] == highlightValue)
                   {
                     lit = lit + "'" + highlightColor + "',";
                   }
@@ -1715,8 +1715,8 @@ namespace LorleTix
                   {
                     if (!string.IsNullOrEmpty(extras))
                     {
-                      if (a[i] == highlightValue) {bcol = highlightColor;}
-                      if (!string.IsNullOrEmpty(extra2) && (b[i] == highlightValue)) {bcol = highlightColor;}
+                      if (extraValues[i] == highlightValue) {bcol = highlightColor;}
+                      if (!string.IsNullOrEmpty(extra2) && (extra2Values[i] == highlightValue)) {bcol = highlightColor;}
                     }
                     else if (l[i] == highlightValue)
                     {
@@ -1886,9 +1886,9 @@ namespace LorleTix
         }
         lit = lit + "     backgroundColor: '" + bgc + "',\n";
         if (!tooltips) {lit += "     tooltip: {trigger: 'none'},\n";}
-        string aAb = "true";
-        if (annotateInside) {aAb = "false";}
-        if (annotate) {lit = lit + "     annotations: {alwaysOutside:"+aAb+", textStyle: {color:'#000000'}},\n";}
+        string alwaysOutside = "true";
+        if (annotateInside) {alwaysOutside = "false";}
+        if (annotate) {lit = lit + "     annotations: {alwaysOutside:"+alwaysOutside+", textStyle: {color:'#000000'}},\n";}
         string chartLegendpos = chartLegend.ToString().Replace("inside", "in");
         if (chartLegend == LegendPositions.none)
         {
@@ -1903,30 +1903,30 @@ namespace LorleTix
           }
         }
 
-        string vaxis = "";
+        string axisOptions = "";
         if (!string.IsNullOrEmpty(axisFormat))
         {
-          vaxis = ", format:'" + axisFormat + "'";
+          axisOptions = ", format:'" + axisFormat + "'";
         }
         else if (dataColumnIsCurrency)
         {
-          vaxis = ", format:'currency'";
+          axisOptions = ", format:'currency'";
         }
 
         if (!string.IsNullOrEmpty(axisExtra))
         {
-          vaxis = vaxis + ", " + axisExtra;
+          axisOptions = axisOptions + ", " + axisExtra;
         }
 
-        string italix = "";
+        string italicStyle = "";
         if (!italic)
         {
-          italix = ", italic:false";
+          italicStyle = ", italic:false";
         }
-        string boldnx = "";
+        string boldStyle = "";
         if (!bold)
         {
-          boldnx = ", bold:false";
+          boldStyle = ", bold:false";
         }
         string hAx = _HAxisLabel;
         if (chartType == ChartTypes.Sparkline)
@@ -1943,11 +1943,11 @@ namespace LorleTix
           }
           else
           {
-            lit = lit + "     hAxis: {title:'" + hAx + "', titleTextStyle:{color:'"+fontColor+"', fontSize:" + axisLabelFontSize + italix +boldnx+"}, textStyle:{color:'"+fontColor+"', fontSize:" + labelFontSize + "}, gridlines:{color:'" + gridColor + "'}"+vaxis+"},\n";
+            lit = lit + "     hAxis: {title:'" + hAx + "', titleTextStyle:{color:'"+fontColor+"', fontSize:" + axisLabelFontSize + italicStyle +boldStyle+"}, textStyle:{color:'"+fontColor+"', fontSize:" + labelFontSize + "}, gridlines:{color:'" + gridColor + "'}"+axisOptions+"},\n";
           }
         }
 
-        if (!string.IsNullOrEmpty(vAx) || !string.IsNullOrEmpty(vaxis))
+        if (!string.IsNullOrEmpty(vAx) || !string.IsNullOrEmpty(axisOptions))
         {
           if (vAx == "none")
           {
@@ -1962,12 +1962,12 @@ namespace LorleTix
           }
           else
           {
-            string vwm = "";
+            string viewWindow = "";
             if (!string.IsNullOrEmpty(viewWindowMax))
             {
-              vwm = ", viewWindow:{min:0,max:" + viewWindowMax + "}";
+              viewWindow = ", viewWindow:{min:0,max:" + viewWindowMax + "}";
             }
-            lit = lit + "     vAxis: {title:'" + vAx + "'" + vwm + ", titleTextStyle:{color:'"+fontColor+"', fontSize:" + axisLabelFontSize + italix +boldnx+"}, textStyle:{color:'"+fontColor+"', fontSize:" + labelFontSize + "}, gridlines:{color:'" + gridColor + "'}"+vaxis+"},\n";
+            lit = lit + "     vAxis: {title:'" + vAx + "'" + viewWindow + ", titleTextStyle:{color:'"+fontColor+"', fontSize:" + axisLabelFontSize + italicStyle +boldStyle+"}, textStyle:{color:'"+fontColor+"', fontSize:" + labelFontSize + "}, gridlines:{color:'" + gridColor + "'}"+axisOptions+"},\n";
           }
         }
         if (chartType == ChartTypes.CombinedBarLine)
@@ -1983,9 +1983,9 @@ namespace LorleTix
             lit += "     series: {0: {type: 'bars'}},\n";
           }
         }
-        else if ((chartType == ChartTypes.Line) && (msnppos >= 0))
+        else if ((chartType == ChartTypes.Line) && (noPointsSeries >= 0))
         {
-          lit = lit + "     series: {" + msnppos + ": {pointSize: 0}},\n";
+          lit = lit + "     series: {" + noPointsSeries + ": {pointSize: 0}},\n";
         }
 
         int gap = 0;
@@ -2068,11 +2068,11 @@ namespace LorleTix
           center = "style='display:table;margin:0 auto'";
         }
 
-        string ccw = w + "px";
-        if (isSPFx) {ccw = "100%";}
+        string containerWidth = w + "px";
+        if (isSPFx) {containerWidth = "100%";}
         if (isTile)
         {
-          center = "style='width:" + ccw + ";height:" + h + "px'";
+          center = "style='width:" + containerWidth + ";height:" + h + "px'";
         }
         lit = lit + "<div class=AEChart id='" + wpInstance + "'" + center + "></div>";
       }
