@@ -49,7 +49,7 @@ namespace LorleTix.Tests
       return Get(lastPage, "", fields);
     }
 
-    // The example page with its chart set up by the given attributes, and the pageLoadion made by pageLoad.
+    // The example page with its chart set up by the given attributes, and the connection made by pageLoad.
     public static string Chart(string attributes, string query = "", string pageLoad = "Chart.SetConsumerFilterConnection(RegionFilter);")
     {
       Get("Default.aspx");

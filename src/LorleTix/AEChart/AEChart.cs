@@ -464,13 +464,11 @@ namespace LorleTix
                   highlightValue = value;
                   if (value == "currentuser")
                   {
-                    SPUser spUser =  SPContext.Current.Web.CurrentUser;
-                    highlightValue = spUser.Name;
+                    highlightValue = SPContext.Current.Web.CurrentUser.Name;
                   }
                   else if (value == "currentusermail")
                   {
-                    SPUser spUser =  SPContext.Current.Web.CurrentUser;
-                    highlightValue = spUser.Email;
+                    highlightValue = SPContext.Current.Web.CurrentUser.Email;
                   }
                   value += "|" + highlightValue;
                   break;
